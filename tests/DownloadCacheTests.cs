@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json.Nodes;
 using Common.Define.Services;
 using Common.Define.Services.DownloadCache;
@@ -105,6 +106,18 @@ namespace Tests
       File.WriteAllText(InfoFile("example.com"), "{ not json");
 
       Assert.Null(_cache.Get(Url, DownloadServiceCacheMode.Forever, out _));
+    }
+
+    [Fact]
+    public void ANotFoundUrlThrowsItsMessageAndLosesItsData()
+    {
+      _cache.Set(Url, [1]);
+      _cache.SetNotFound(Url, "gone");
+
+      var exception = Assert.ThrowsAny<HttpRequestException>(() => _cache.Get(Url, DownloadServiceCacheMode.Daily, out _));
+      Assert.Equal(HttpStatusCode.NotFound, exception.StatusCode);
+      Assert.Equal("gone", exception.Message);
+      Assert.Empty(Directory.GetFiles(_cacheFolder, "*.bin", SearchOption.AllDirectories));
     }
   }
 }

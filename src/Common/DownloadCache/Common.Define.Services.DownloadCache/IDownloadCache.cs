@@ -5,5 +5,7 @@ namespace Common.Define.Services.DownloadCache
     byte[] Get(string requestUri, DownloadServiceCacheMode cacheMode, out DateTime? cacheUpdateTime);
 
     void Set(string requestUri, byte[] data);
+
+    void SetNotFound(string requestUri, string errorMessage);
   }
 }

@@ -275,6 +275,11 @@ namespace Common.Services.DownloadCache
       });
     }
 
+    public void SetNotFound(string requestUri, string errorMessage)
+    {
+      SetCachedDataAsError(requestUri, null, CachedError.HttpRequestNotFound, errorMessage);
+    }
+
     #endregion
   }
 }
