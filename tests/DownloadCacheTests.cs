@@ -109,6 +109,15 @@ namespace Tests
     }
 
     [Fact]
+    public void AnInfoFileOfAnotherUrlStillServesItsBytes()
+    {
+      _cache.Set(Url, [1]);
+      RewriteInfo("Url", "https://example.com/other");
+
+      Assert.Equal([1], _cache.Get(Url, DownloadServiceCacheMode.Forever, out _));
+    }
+
+    [Fact]
     public void ANotFoundUrlThrowsItsMessageAndLosesItsData()
     {
       _cache.Set(Url, [1]);
