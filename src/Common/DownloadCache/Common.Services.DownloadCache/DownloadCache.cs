@@ -82,9 +82,8 @@ namespace Common.Services.DownloadCache
       IRootTypeResolver typeResolver
     )
     {
-      var cacheFolder = applicationContext.CacheFolder;
       _cacheLock = new ReaderWriterLockLite(null);
-      _baseFolder = Path.Combine(cacheFolder, "Download");
+      _baseFolder = Path.Combine(applicationContext.CacheFolder, "Download");
     }
 
     private void Verbose(string message)
@@ -136,7 +135,7 @@ namespace Common.Services.DownloadCache
             return (null, null);
           }
 
-          var responseInfo = JsonSerializer.Deserialize<InfoObject>(File.ReadAllText(infoFileName), (JsonSerializerOptions)null);
+          var responseInfo = JsonSerializer.Deserialize<InfoObject>(File.ReadAllText(infoFileName));
           if (responseInfo == null || responseInfo.Url == null)
             return (null, null);
 
