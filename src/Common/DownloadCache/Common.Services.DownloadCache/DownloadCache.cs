@@ -91,22 +91,22 @@ namespace Common.Services.DownloadCache
       WorkspaceLogger.Debug($"DownloadCache: {message}");
     }
 
-    private string GetInfoFileName(CacheEntry requestUri)
+    private string GetInfoFileName(CacheEntry cacheEntry)
     {
-      var downloadCacheFolder = GetDownloadCacheFolder(requestUri);
-      return Path.Combine(downloadCacheFolder, $"{requestUri.HashCode}.json");
+      var downloadCacheFolder = GetDownloadCacheFolder(cacheEntry);
+      return Path.Combine(downloadCacheFolder, $"{cacheEntry.HashCode}.json");
     }
 
-    private string GetDataFileName(CacheEntry requestUri)
+    private string GetDataFileName(CacheEntry cacheEntry)
     {
-      var downloadCacheFolder = GetDownloadCacheFolder(requestUri);
-      return Path.Combine(downloadCacheFolder, $"{requestUri.HashCode}.bin");
+      var downloadCacheFolder = GetDownloadCacheFolder(cacheEntry);
+      return Path.Combine(downloadCacheFolder, $"{cacheEntry.HashCode}.bin");
     }
 
-    private string GetDownloadCacheFolder(CacheEntry requestUri)
+    private string GetDownloadCacheFolder(CacheEntry cacheEntry)
     {
-      var host = requestUri.Host.ConvertToValidFileName();
-      return Path.Combine(_baseFolder, host, requestUri.Glossary);
+      var host = cacheEntry.Host.ConvertToValidFileName();
+      return Path.Combine(_baseFolder, host, cacheEntry.Glossary);
     }
 
     private static bool IsAcceptableToCache(CacheEntry cacheEntry)
